@@ -20,7 +20,7 @@ public partial class MainWindow : Window
  double scale=1; record Sample(double Us,int Sclk,int Mosi,int Miso,int Cs); record Decoded(int Transaction,string Time,string Mosi,string Miso,int Bits);
  record ByteMark(int Packet,double Start,double End,int Mosi,int Miso); record PacketMark(int Packet,double Start,double End,int Bits); int focusedPacket=-1; double? cursorA,cursorB; int draggingCursor;
  Func<double,double>? timeToX; Func<double,double>? xToTime; TcpListener? listener; CancellationTokenSource? listenCancel;
- readonly List<uint> rawWords=new(); ulong frameStartUs; int framePacket,frameWords,frameSampleHz; bool inFrame; int lastPacket; double captureOriginUs=-1;
+ readonly List<uint> rawWords=new(); ulong frameStartUs; int framePacket,frameWords,frameSampleHz; bool inFrame; int lastPacket; string? gapReport; double captureOriginUs=-1;
  public MainWindow(){InitializeComponent();LoadDemo();StartLiveListener();}
  /// <summary>
  /// Missing cursors are placed at 35% and 65% of the full capture span.
@@ -86,9 +86,9 @@ public partial class MainWindow : Window
  case "SLA_BEGIN":
  {
  var f=Fields(words); inFrame=ulong.TryParse(f.GetValueOrDefault("START_US"),out frameStartUs); framePacket=Number(f,"PACKET"); frameWords=Number(f,"WORDS"); frameSampleHz=Number(f,"SAMPLE_HZ"); rawWords.Clear();
- // A discontinuity is only reported. The frame is still decoded, and lastPacket moves to the new
- // number once the frame completes.
- if(framePacket<=lastPacket||(lastPacket>0&&framePacket!=lastPacket+1)){Status.Text=$"Capture packet discontinuity: previous {lastPacket}, incoming {framePacket}";}
+ // A discontinuity is only reported, here and again once the frame is decoded. The frame is still
+ // decoded, and lastPacket moves to the new number once the frame completes.
+ gapReport=framePacket<=lastPacket||(lastPacket>0&&framePacket!=lastPacket+1)?$"Capture packet discontinuity: previous {lastPacket}, incoming {framePacket}":null; if(gapReport!=null)Status.Text=gapReport;
  break;
  }
  case "SLA_RAW":
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
  // of words received. A zero or missing SAMPLE_HZ is rejected here, which prevents the division by
  // it in AppendFrame.
  if(Number(end,"PACKET")!=framePacket||Number(end,"WORDS")!=frameWords||rawWords.Count!=frameWords||frameSampleHz<=0){inFrame=false;Status.Text="Incomplete SLA frame rejected";break;}
- inFrame=false; AppendFrame(); lastPacket=framePacket; break;
+ inFrame=false; AppendFrame(); lastPacket=framePacket; if(gapReport!=null)Status.Text=gapReport; break;
  }
  }
  static Dictionary<string,string> Fields(string[] words){var fields=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);foreach(var w in words.Skip(1)){int p=w.IndexOf('=');if(p>0)fields[w[..p]]=w[(p+1)..];}return fields;}
@@ -226,13 +226,13 @@ public partial class MainWindow : Window
  double viewStart=U(first),viewSpan=Math.Max(.001,U(last)-viewStart);
  // The drawing width is at least 900 px and is multiplied by the zoom. The waveform starts at
  // x=85, past the lane labels.
- double W=Math.Max(900,(WaveScroll.ActualWidth>150?WaveScroll.ActualWidth-115:1100)*scale);Wave.Width=W+100;Wave.Height=580;TimelineWave.Width=Wave.Width;
+ double W=Math.Max(900,(WaveScroll.ActualWidth>150?WaveScroll.ActualWidth-115:1100)*scale);Wave.Width=W+100;Wave.Height=600;TimelineWave.Width=Wave.Width;
  double XU(double t)=>85+(U(t)-viewStart)/viewSpan*W;double XT(double x)=>RawU(viewStart+(x-85)/W*viewSpan);
  timeToX=XU;xToTime=XT;
  var colors=new[]{Brushes.MediumSeaGreen,Brushes.DodgerBlue,Brushes.Orange,Brushes.Violet};
  for(int line=0;line<4;line++)
  {
- int level(Sample x)=>line==0?x.Cs:line==1?x.Sclk:line==2?x.Mosi:x.Miso;double mid=113+line*78;
+ int level(Sample x)=>line==0?x.Cs:line==1?x.Sclk:line==2?x.Mosi:x.Miso;double mid=113+line*78;Label(new[]{"CS","SCLK","MOSI","MISO"}[line],12,mid-8,colors[line]);
  double Y(Sample x)=>mid+(level(x)==1?-14:14);
  var poly=new Polyline{Stroke=colors[line],StrokeThickness=1.7};
  // At most about 150000 steps are drawn per lane. The stride skips samples evenly, and the tail
