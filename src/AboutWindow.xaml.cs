@@ -1,0 +1,5 @@
+namespace SpiLogicAnalyzer;
+public partial class AboutWindow : System.Windows.Window
+{
+ public AboutWindow(){InitializeComponent();}
+}
