@@ -57,7 +57,7 @@ public partial class MainWindow : Window
  try{client=await local.AcceptTcpClientAsync(token);}
  catch(OperationCanceledException){break;} catch(ObjectDisposedException){break;} catch(SocketException) when(token.IsCancellationRequested){break;}
  // Each client is left to run without being awaited, so several senders can stream at once. They
- // share the same frame state, though.
+ // share the same frame state, so each client hands over whole frames (see ReceiveClient).
  _=ReceiveClient(client,token);
  }
  }
@@ -67,13 +67,14 @@ public partial class MainWindow : Window
  protected override void OnClosed(EventArgs e){listenCancel?.Cancel();listener?.Stop();listenCancel?.Dispose();base.OnClosed(e);}
  async Task ReceiveClient(TcpClient client,CancellationToken token)
  {
- using var _=client; using var reader=new StreamReader(client.GetStream(),System.Text.Encoding.ASCII);
+ using var _=client; using var reader=new StreamReader(client.GetStream(),System.Text.Encoding.ASCII); var frame=new List<string>();
  try
  {
- // Each line is handed to the UI thread and awaited before the next read. All frame state
- // therefore stays on the dispatcher thread, and lines from one client are handled in the order
- // they arrive.
- while(!token.IsCancellationRequested) { var line=await reader.ReadLineAsync(token); if(line==null)break; await Dispatcher.InvokeAsync(()=>HandleStreamLine(line.Trim())); }
+ // Lines are gathered from SLA_BEGIN through SLA_END and the whole frame is handed to the UI thread in
+ // one call, awaited before the next read; other lines go one at a time. All frame state therefore stays
+ // on the dispatcher thread, lines from one client are handled in the order they arrive, and frames
+ // from several clients never interleave.
+ while(!token.IsCancellationRequested) { var line=await reader.ReadLineAsync(token); if(line==null)break; frame.Add(line.Trim()); if(frame[0].StartsWith("SLA_BEGIN")&&!frame[^1].StartsWith("SLA_END"))continue; var lines=frame.ToArray(); frame.Clear(); await Dispatcher.InvokeAsync(()=>{foreach(var l in lines)HandleStreamLine(l);}); }
  }
  catch(OperationCanceledException){} catch(IOException){} catch(ObjectDisposedException){}
  }
