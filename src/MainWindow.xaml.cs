@@ -166,7 +166,7 @@ public partial class MainWindow : Window
  void Decode()
  {
  var result=new List<Decoded>(); byteMarks.Clear(); packetMarks.Clear(); if(samples.Count<2){DecodedGrid.ItemsSource=result;return;}
- int mode=Math.Max(0,ModeBox?.SelectedIndex??0),active=mode>>1,edge=mode&1,cs=CsHighBox?.IsChecked==true?1:0;bool lsb=LsbBox?.IsChecked==true;
+ int mode=Math.Max(0,ModeBox?.SelectedIndex??0),idleClock=mode>>1,edge=mode&1,cs=CsHighBox?.IsChecked==true?1:0;bool lsb=LsbBox?.IsChecked==true;
  int tx=0,rx=0,bits=0,transaction=0,totalBits=0;double start=0,byteStart=0; var txBytes=new List<string>();var rxBytes=new List<string>();
  // A capture that starts inside an active CS already counts as transaction 1, beginning at the
  // first sample.
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
  // A bit is sampled only while CS stays active and SCLK changes. Mode bit 1 selects the idle clock
  // level (CPOL) and mode bit 0 the edge (CPHA). An edge leaving the idle level counts when CPHA is
  // 0; an edge returning to idle counts when CPHA is 1.
- if(inTx&&next&&p.Sclk!=c.Sclk&&(p.Sclk==active&&c.Sclk!=active)==(edge==0))
+ if(inTx&&next&&p.Sclk!=c.Sclk&&(p.Sclk==idleClock&&c.Sclk!=idleClock)==(edge==0))
  {
  // With MSB first the first bit lands at bit 7, and with LSB first it lands at bit 0.
  if(bits==0)byteStart=c.Us;int bit=lsb?bits:7-bits;tx|=c.Mosi<<bit;rx|=c.Miso<<bit;bits++;totalBits++;
