@@ -220,16 +220,16 @@ public partial class MainWindow : Window
  }
  foreach(var p in packetMarks.OrderBy(p=>p.Start)){if(p.End<=first||p.Start>=last)continue;Add(Math.Min(last,Math.Max(first,p.Start)),true);Add(Math.Min(last,p.End),false);}
  Add(last,true);
- // U maps raw time to drawn time, and RawU is its inverse, used to turn mouse positions back into
+ // DrawnTime maps raw time to drawn time, and RawTime is its inverse, used to turn mouse positions back into
  // cursor times. Times past the mapped range pass through with an offset of one.
- double U(double t){if(t<=first)return first+t-first;foreach(var s in axis){if(t<=s.RawEnd)return s.Mapped+(t-s.RawStart)*(s.MappedEnd-s.Mapped)/(s.RawEnd-s.RawStart);}return mapped+t-last;}
- double RawU(double t){if(t<=first)return t;foreach(var s in axis){if(t<=s.MappedEnd)return s.RawStart+(t-s.Mapped)*(s.RawEnd-s.RawStart)/(s.MappedEnd-s.Mapped);}return last+t-mapped;}
- double viewStart=U(first),viewSpan=Math.Max(.001,U(last)-viewStart);
+ double DrawnTime(double t){if(t<=first)return t;foreach(var s in axis){if(t<=s.RawEnd)return s.Mapped+(t-s.RawStart)*(s.MappedEnd-s.Mapped)/(s.RawEnd-s.RawStart);}return mapped+t-last;}
+ double RawTime(double t){if(t<=first)return t;foreach(var s in axis){if(t<=s.MappedEnd)return s.RawStart+(t-s.Mapped)*(s.RawEnd-s.RawStart)/(s.MappedEnd-s.Mapped);}return last+t-mapped;}
+ double viewStart=DrawnTime(first),viewSpan=Math.Max(.001,DrawnTime(last)-viewStart);
  // The drawing width is at least 900 px and is multiplied by the zoom. The waveform starts at
  // x=85, past the lane labels.
  double W=Math.Max(900,(WaveScroll.ActualWidth>150?WaveScroll.ActualWidth-115:1100)*scale);Wave.Width=W+100;Wave.Height=600;TimelineWave.Width=Wave.Width;
- double XU(double t)=>85+(U(t)-viewStart)/viewSpan*W;double XT(double x)=>RawU(viewStart+(x-85)/W*viewSpan);
- timeToX=XU;xToTime=XT;
+ double TimeToX(double t)=>85+(DrawnTime(t)-viewStart)/viewSpan*W;double XToTime(double x)=>RawTime(viewStart+(x-85)/W*viewSpan);
+ timeToX=TimeToX;xToTime=XToTime;
  var colors=new[]{Brushes.MediumSeaGreen,Brushes.DodgerBlue,Brushes.Orange,Brushes.Violet};
  for(int line=0;line<4;line++)
  {
@@ -239,15 +239,15 @@ public partial class MainWindow : Window
  // At most about 150000 steps are drawn per lane. The stride skips samples evenly, and the tail
  // point is added so the trace still reaches the final sample.
  int stride=Math.Max(1,samples.Count/150_000);
- poly.Points.Add(new(XU(samples[0].Us),Y(samples[0])));
+ poly.Points.Add(new(TimeToX(samples[0].Us),Y(samples[0])));
  // Each step is drawn as a vertical edge: first the previous level at the new time, then the new
  // level.
- int i=stride;for(; i<samples.Count;i+=stride){var prv=samples[i-stride];var cur=samples[i];poly.Points.Add(new(XU(cur.Us),Y(prv)));poly.Points.Add(new(XU(cur.Us),Y(cur)));}
- if((samples.Count-1)%stride!=0){var tail=samples[^1];poly.Points.Add(new(XU(tail.Us),Y(tail)));}
+ int i=stride;for(; i<samples.Count;i+=stride){var prv=samples[i-stride];var cur=samples[i];poly.Points.Add(new(TimeToX(cur.Us),Y(prv)));poly.Points.Add(new(TimeToX(cur.Us),Y(cur)));}
+ if((samples.Count-1)%stride!=0){var tail=samples[^1];poly.Points.Add(new(TimeToX(tail.Us),Y(tail)));}
  Wave.Children.Add(poly);
  }
  void Label(string value,double x,double y,Brush color,double font=12){var tb=new TextBlock{Text=value,Foreground=color,FontSize=font,FontWeight=FontWeights.SemiBold};Canvas.SetLeft(tb,x);Canvas.SetTop(tb,y);Wave.Children.Add(tb);}
- void Mark(double start,double end,double y,Brush brush,string caption){double x=XU(start),width=Math.Max(2,XU(end)-x);var r=new Rectangle{Width=width,Height=25,Fill=brush,RadiusX=3,RadiusY=3};Canvas.SetLeft(r,x);Canvas.SetTop(r,y);Wave.Children.Add(r);if(width>=33)Label(caption,x+4,y+5,Brushes.White,10);}
+ void Mark(double start,double end,double y,Brush brush,string caption){double x=TimeToX(start),width=Math.Max(2,TimeToX(end)-x);var r=new Rectangle{Width=width,Height=25,Fill=brush,RadiusX=3,RadiusY=3};Canvas.SetLeft(r,x);Canvas.SetTop(r,y);Wave.Children.Add(r);if(width>=33)Label(caption,x+4,y+5,Brushes.White,10);}
 
  foreach(var p in packetMarks)
  {
@@ -263,7 +263,7 @@ public partial class MainWindow : Window
  {
  for(int p=1;p<packetMarks.Count;p++)
  {
- var before=packetMarks[p-1];var after=packetMarks[p];if(after.Start<=before.End)continue;double gap=after.Start-before.End;double x=(XU(before.End)+XU(after.Start))/2;
+ var before=packetMarks[p-1];var after=packetMarks[p];if(after.Start<=before.End)continue;double gap=after.Start-before.End;double x=(TimeToX(before.End)+TimeToX(after.Start))/2;
  string text=gap>=1_000_000?$"{gap/1_000_000:F2} s":gap>=1000?$"{gap/1000:F2} ms":$"{gap:F2} µs";
  Wave.Children.Add(new Line{X1=x,X2=x,Y1=75,Y2=565,Stroke=Brushes.Goldenrod,StrokeThickness=1,StrokeDashArray=new DoubleCollection{3,4},Opacity=.8,IsHitTestVisible=false});
  var marker=new TextBlock{Text=text,Foreground=Brushes.Goldenrod,FontSize=10,FontWeight=FontWeights.SemiBold};marker.Measure(new Size(double.PositiveInfinity,double.PositiveInfinity));Canvas.SetLeft(marker,x-marker.DesiredSize.Width/2);Canvas.SetTop(marker,548);Wave.Children.Add(marker);
@@ -277,7 +277,7 @@ public partial class MainWindow : Window
  double[] labelRight=new double[3];
  foreach(var p in packetMarks)
  {
- if(p.Start<first||p.Start>last)continue;double x=XU(p.Start);if(x<85||x>visibleEnd)continue;
+ if(p.Start<first||p.Start>last)continue;double x=TimeToX(p.Start);if(x<85||x>visibleEnd)continue;
  TimelineWave.Children.Add(new Line{X1=x,X2=x,Y1=0,Y2=22,Stroke=rulerColor,StrokeThickness=1,StrokeDashArray=new DoubleCollection{3,2},IsHitTestVisible=false});
  double delta=p.Start-captureStart;string text=delta>=1_000_000?$"{delta/1_000_000:F3} s":$"{delta/1000:F3} ms";
  var label=new TextBlock{Text=text,Foreground=rulerColor,FontFamily=new FontFamily("Consolas"),FontSize=11,IsHitTestVisible=false};label.Measure(new Size(double.PositiveInfinity,double.PositiveInfinity));
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
  }
  void Cursor(double t,Brush color,string name)
  {
- double x=XU(t);var line=new Line{X1=x,X2=x,Y1=15,Y2=570,Stroke=color,StrokeThickness=1,StrokeDashArray=new DoubleCollection{3,3}};Wave.Children.Add(line);
+ double x=TimeToX(t);var line=new Line{X1=x,X2=x,Y1=15,Y2=570,Stroke=color,StrokeThickness=1,StrokeDashArray=new DoubleCollection{3,3}};Wave.Children.Add(line);
  var tag=new Border{Background=color,Padding=new Thickness(4,2,4,2),CornerRadius=new CornerRadius(2),IsHitTestVisible=false,Child=new TextBlock{Text=name,Foreground=Brushes.Black,FontSize=11,FontWeight=FontWeights.Bold}};Canvas.SetLeft(tag,x-9);Canvas.SetTop(tag,0);Wave.Children.Add(tag);
  }
  }
