@@ -42,7 +42,7 @@ public partial class MainWindow : Window
  if(draggingCursor==1)cursorA=xToTime(x);else cursorB=xToTime(x);
  Wave.CaptureMouse();Draw();
  }
- void WaveMouseMove(object sender,MouseEventArgs e){if(draggingCursor==0||xToTime==null||e.LeftButton!=MouseButtonState.Pressed)return;var x=e.GetPosition(Wave).X;var t=xToTime(x);if(draggingCursor==1)cursorA=t;else cursorB=t;Draw();}
+ void WaveMouseMove(object sender,MouseEventArgs e){if(draggingCursor==0||xToTime==null||e.LeftButton!=MouseButtonState.Pressed)return;var t=xToTime(e.GetPosition(Wave).X);if(draggingCursor==1)cursorA=t;else cursorB=t;Draw();}
  void WaveMouseUp(object sender,MouseButtonEventArgs e){draggingCursor=0;if(Wave.IsMouseCaptured)Wave.ReleaseMouseCapture();}
  async void StartLiveListener()
  {
@@ -148,11 +148,11 @@ public partial class MainWindow : Window
  void LoadDemo()
  {
  SetCaptureSource("DEMO"); captureOriginUs=-1; lastPacket=0; samples.Clear(); double t=0;int clk=0,cs=1,mo=0,mi=0;
- void n(){samples.Add(new(t,clk,mo,mi,cs));}
- n(); var txs=new[]{new byte[]{0xAA,0xBB,0xCC,0xDD}};
+ void AddSample(){samples.Add(new(t,clk,mo,mi,cs));}
+ AddSample(); var txs=new[]{new byte[]{0xAA,0xBB,0xCC,0xDD}};
  var rxs=new[]{new byte[]{0x11,0x22,0x33,0x44}};
- foreach(var(tx,rx)in txs.Zip(rxs)){t+=5;cs=0;n();for(int b=0;b<tx.Length;b++)for(int bit=7;bit>=0;bit--){t+=.5;mo=tx[b]>>bit&1;mi=rx[b]>>bit&1;n();t+=.5;clk=1;n();t+=.5;clk=0;n();}t+=1;cs=1;n();}
- t+=5;n();scale=1;Refresh();
+ foreach(var(tx,rx)in txs.Zip(rxs)){t+=5;cs=0;AddSample();for(int b=0;b<tx.Length;b++)for(int bit=7;bit>=0;bit--){t+=.5;mo=tx[b]>>bit&1;mi=rx[b]>>bit&1;AddSample();t+=.5;clk=1;AddSample();t+=.5;clk=0;AddSample();}t+=1;cs=1;AddSample();}
+ t+=5;AddSample();scale=1;Refresh();
  }
  void OpenClick(object s,RoutedEventArgs e){var d=new OpenFileDialog{Filter="SPI capture CSV (*.csv)|*.csv|All files (*.*)|*.*"};if(!d.ShowDialog().GetValueOrDefault())return;
  try
